@@ -83,7 +83,7 @@ namespace SourceTreeShared
             try
             {
                 Uri theUri = new Uri(uri, UriKind.Absolute);
-                result = theUri.UserInfo;
+                result = theUri.UserInfo.Split(':')[0];
             }
             catch (Exception)
             {
