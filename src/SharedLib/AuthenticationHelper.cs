@@ -225,6 +225,8 @@ namespace SourceTreeShared
                 {
                     LoadDefaultUsers(folder);
                 }
+                if (_defaultUsernames == null)
+                    return;
                 string key = host.ToLower();
                 _defaultUsernames.Remove(key);
                 SaveDefaultUsers(folder);
@@ -516,7 +518,7 @@ namespace SourceTreeShared
 
                 string pw;
                 string lkey = key.ToLower();
-                if (_encryptedPasswords.TryGetValue(lkey, out pw))
+                if (_encryptedPasswords != null && _encryptedPasswords.TryGetValue(lkey, out pw))
                 {
                     SecureString ss = DecryptString(pw);
                     return ss;
@@ -539,6 +541,8 @@ namespace SourceTreeShared
                 {
                     LoadPasswords(folder);
                 }
+                if (_encryptedPasswords == null)
+                    return;
 
                 string lkey = key.ToLower();
                 // You can delete entries by supplying a null
@@ -566,7 +570,7 @@ namespace SourceTreeShared
         }
         private static void GetUserAndHostFromPasswordKey(string key, out string host, out string user)
         {
-            int usernameEndIdx = key.IndexOf('@');
+            int usernameEndIdx = key.LastIndexOf('@');
             if (usernameEndIdx != -1)
             {
                 if (usernameEndIdx > 0)
@@ -733,7 +737,7 @@ namespace SourceTreeShared
 
                 string username = null;
                 string lkey = key.ToLower();
-                if (_defaultUsernames.TryGetValue(lkey, out username))
+                if (_defaultUsernames != null && _defaultUsernames.TryGetValue(lkey, out username))
                 {
                     return username;
                 }
@@ -750,6 +754,8 @@ namespace SourceTreeShared
                 {
                     LoadDefaultUsers(folder);
                 }
+                if (_defaultUsernames == null)
+                    return;
 
                 string lkey = key.ToLower();
                 _defaultUsernames[lkey] = user;

@@ -31,13 +31,21 @@ namespace SourceTreeShared
         }
 
         /// <summary>
-        /// Return the current country as an ISO code
+        /// Return the current country as an ISO code, or null when the current culture has no region
         /// </summary>
         /// <returns></returns>
         public static string GetCurrentCountryCode()
         {
-            RegionInfo ri = new RegionInfo(CultureInfo.CurrentCulture.LCID);
-            return ri.TwoLetterISORegionName;
+            try
+            {
+                RegionInfo ri = new RegionInfo(CultureInfo.CurrentCulture.LCID);
+                return ri.TwoLetterISORegionName;
+            }
+            catch (ArgumentException)
+            {
+                // Invariant, neutral and some custom cultures cannot use RegionInfo
+                return null;
+            }
         }
     }
 }

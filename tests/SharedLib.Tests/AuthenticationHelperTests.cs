@@ -39,6 +39,12 @@ namespace SourceTreeShared.Tests
         {
             AuthenticationHelper.SaveDefaultUserForHost(Folder, "Bitbucket.org", "alice");
             AuthenticationHelper.ClearAllSavedSettings();
+            using (File.Open(Path.Combine(Folder, "userhosts"), FileMode.Open, FileAccess.Read, FileShare.None))
+            {
+                // a locked file gives no user, and a change while locked doesn't overwrite it
+                Assert.Null(AuthenticationHelper.GetUsernameFromHost(Folder, "bitbucket.org"));
+                AuthenticationHelper.SaveDefaultUserForHost(Folder, "example.com", "carol");
+            }
 
             Assert.Contains("alice", File.ReadAllLines(Path.Combine(Folder, "userhosts")));
             Assert.Equal("alice", AuthenticationHelper.GetUsernameFromHost(Folder, "BITBUCKET.ORG"));
@@ -55,6 +61,11 @@ namespace SourceTreeShared.Tests
             const string url = "https://alice@bitbucket.org/alice/repo.git";
             AuthenticationHelper.SavePasswordForUrl(url, "alice", AuthenticationHelper.StringToSecureString("s3cret"));
             AuthenticationHelper.ClearAllSavedSettings();
+            using (File.Open(Path.Combine(Folder, "passwd"), FileMode.Open, FileAccess.Read, FileShare.None))
+            {
+                Assert.False(AuthenticationHelper.GetAuthenticationDetailsForUri(url).Success);
+                AuthenticationHelper.SavePasswordForHost("github.com", "bob", AuthenticationHelper.StringToSecureString("pw"));
+            }
 
             var auth = AuthenticationHelper.GetAuthenticationDetailsForUri(url);
             Assert.True(auth.Success);
@@ -65,6 +76,10 @@ namespace SourceTreeShared.Tests
 
             AuthenticationHelper.DeletePasswordForUrl(url);
             Assert.False(AuthenticationHelper.GetAuthenticationDetailsForUri(url).Success);
+
+            AuthenticationHelper.SavePasswordForHost("bitbucket.org", "alice@example.com", AuthenticationHelper.StringToSecureString("s3cret"));
+            saved = Assert.Single(AuthenticationHelper.GetSavedPasswordsAvailable());
+            Assert.Equal(new[] { "bitbucket.org", "alice@example.com" }, new[] { saved.Host, saved.Username });
         }
 
         [Fact]

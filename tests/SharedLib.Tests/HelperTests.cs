@@ -18,6 +18,8 @@ namespace SourceTreeShared.Tests
             {
                 Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
                 Assert.Equal("DE", CountryHelper.GetCurrentCountryCode());
+                Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture;
+                Assert.Null(CountryHelper.GetCurrentCountryCode());
             }
             finally
             {
