@@ -679,8 +679,8 @@ namespace SourceTreeShared
             if (File.Exists(path))
             {
                 // Check file date
-                DateTime pwdFileTime = File.GetLastWriteTime(path);
-                if (pwdFileTime > _defaultUserFileTimestamp)
+                DateTime userHostFileTime = File.GetLastWriteTime(path);
+                if (userHostFileTime > _defaultUserFileTimestamp)
                 {
                     return true;
                 }

@@ -43,13 +43,13 @@ namespace SourceTreeShared
                     var fi = new FileInfo(logpath);
                     if (fi.Length > MaxLogSize)
                     {
-                        string fi2 = logpath + ".1";
+                        string rolledLogPath = logpath + ".1";
                         // delete first to avoid library-level file exists exceptions
-                        if (File.Exists(fi2))
+                        if (File.Exists(rolledLogPath))
                         {
-                            File.Delete(fi2);
+                            File.Delete(rolledLogPath);
                         }
-                        File.Move(logpath, fi2);
+                        File.Move(logpath, rolledLogPath);
                     }
                 }
                 catch (Exception)
