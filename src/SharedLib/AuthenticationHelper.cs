@@ -520,8 +520,7 @@ namespace SourceTreeShared
                 string lkey = key.ToLower();
                 if (_encryptedPasswords != null && _encryptedPasswords.TryGetValue(lkey, out pw))
                 {
-                    SecureString ss = DecryptString(pw);
-                    return ss;
+                    return DecryptString(pw);
                 }
 
                 // not found
